@@ -8,8 +8,8 @@ namespace SpiteTrainer
 {
     internal static class NativeGalleryOverrideReader
     {
-        private const int LogBlockSize = 32768;
-        private const int LogHeaderSize = 7;
+        internal const int LogBlockSize = 32768;
+        internal const int LogHeaderSize = 7;
         private const int TableFooterSize = 48;
         private const ulong TableMagic = 0xdb4775248b80fb57UL;
         private const int MaxLogRecordSize = 64 * 1024 * 1024;
@@ -17,7 +17,7 @@ namespace SpiteTrainer
         private const int MaxManifestFieldSize = 4 * 1024 * 1024;
         private const long MaxReadableLogFileSize = 256L * 1024L * 1024L;
 
-        private static readonly byte[] WantedKey = Encoding.UTF8.GetBytes(
+        internal static readonly byte[] WantedKey = Encoding.UTF8.GetBytes(
             "_spite-app://localhost\0\x01gallery_unlock_all_override");
         private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         private static readonly UnicodeEncoding StrictUtf16Le =
@@ -49,18 +49,7 @@ namespace SpiteTrainer
             if (!Directory.Exists(root)) return false;
             if (!HasDatabaseArtifacts(root)) return false;
 
-            string currentPath = Path.Combine(root, "CURRENT");
-            if (!File.Exists(currentPath))
-                throw new InvalidDataException("LevelDB has files but no CURRENT file.");
-            string manifestName = ReadCurrentFile(currentPath);
-            string manifestPath = Path.Combine(root, manifestName);
-            if (!File.Exists(manifestPath) ||
-                !string.Equals(Path.GetFileName(manifestPath), manifestName, StringComparison.Ordinal))
-            {
-                throw new InvalidDataException("CURRENT points to a missing or unsafe MANIFEST.");
-            }
-
-            ManifestState manifest = ReadManifest(manifestPath);
+            ManifestState manifest = ReadCurrentManifest(root);
             var latest = new Dictionary<ulong, LatestRecord>();
 
             var tables = manifest.GetActiveTables();
@@ -76,11 +65,7 @@ namespace SpiteTrainer
 
             var logs = manifest.GetActiveLogs(root);
             for (int i = 0; i < logs.Count; i++)
-            {
-                string path = Path.Combine(root,
-                    logs[i].ToString("D6", CultureInfo.InvariantCulture) + ".log");
-                ReadWal(path, latest);
-            }
+                ReadWal(LogPath(root, logs[i]), latest);
 
             LatestRecord record;
             ulong wantedHash = ByteHash(WantedKey);
@@ -91,7 +76,29 @@ namespace SpiteTrainer
             return IsTrueLocalStorageValue(record.Value);
         }
 
-        private static bool HasDatabaseArtifacts(string root)
+        internal static ManifestState ReadCurrentManifest(string root)
+        {
+            string currentPath = Path.Combine(root, "CURRENT");
+            if (!File.Exists(currentPath))
+                throw new InvalidDataException("LevelDB has files but no CURRENT file.");
+            string manifestName = ReadCurrentFile(currentPath);
+            string manifestPath = Path.Combine(root, manifestName);
+            if (!File.Exists(manifestPath) ||
+                !string.Equals(Path.GetFileName(manifestPath), manifestName, StringComparison.Ordinal))
+            {
+                throw new InvalidDataException("CURRENT points to a missing or unsafe MANIFEST.");
+            }
+
+            return ReadManifest(manifestPath);
+        }
+
+        internal static string LogPath(string root, ulong number)
+        {
+            return Path.Combine(root,
+                number.ToString("D6", CultureInfo.InvariantCulture) + ".log");
+        }
+
+        internal static bool HasDatabaseArtifacts(string root)
         {
             string[] entries = Directory.GetFileSystemEntries(root);
             if (entries.Length == 0) return false;
@@ -153,7 +160,7 @@ namespace SpiteTrainer
                 ParseWriteBatch(records[i], latest);
         }
 
-        private static List<byte[]> ReadPhysicalLogRecords(string path)
+        internal static List<byte[]> ReadPhysicalLogRecords(string path)
         {
             byte[] bytes = ReadAllBytesShared(path);
             var records = new List<byte[]>();
@@ -666,7 +673,7 @@ namespace SpiteTrainer
             return crc ^ 0xffffffffu;
         }
 
-        private static uint Crc32CWithByte(byte type, byte[] bytes,
+        internal static uint Crc32CWithByte(byte type, byte[] bytes,
             int offset, int count)
         {
             uint crc = 0xffffffffu;
@@ -676,7 +683,7 @@ namespace SpiteTrainer
             return crc ^ 0xffffffffu;
         }
 
-        private static uint MaskCrc(uint crc)
+        internal static uint MaskCrc(uint crc)
         {
             return ((crc >> 15) | (crc << 17)) + 0xa282ead8u;
         }
@@ -757,7 +764,7 @@ namespace SpiteTrainer
             }
         }
 
-        private static uint ReadUInt32LE(byte[] bytes, int offset)
+        internal static uint ReadUInt32LE(byte[] bytes, int offset)
         {
             if (offset < 0 || offset > bytes.Length - 4)
                 throw new InvalidDataException("Cannot read UInt32.");
@@ -772,7 +779,7 @@ namespace SpiteTrainer
             return bytes[offset] | (bytes[offset + 1] << 8);
         }
 
-        private static ulong ReadUInt64LE(byte[] bytes, int offset)
+        internal static ulong ReadUInt64LE(byte[] bytes, int offset)
         {
             if (offset < 0 || offset > bytes.Length - 8)
                 throw new InvalidDataException("Cannot read UInt64.");
@@ -802,7 +809,7 @@ namespace SpiteTrainer
             throw new InvalidDataException("Block handle varint is too long.");
         }
 
-        private sealed class ManifestFile
+        internal sealed class ManifestFile
         {
             public readonly ulong Number;
             public readonly ulong Size;
@@ -810,7 +817,7 @@ namespace SpiteTrainer
             { Number = number; Size = size; }
         }
 
-        private sealed class ManifestState
+        internal sealed class ManifestState
         {
             private readonly Dictionary<int, Dictionary<ulong, ulong>> files =
                 new Dictionary<int, Dictionary<ulong, ulong>>();
@@ -819,6 +826,7 @@ namespace SpiteTrainer
             private bool hasComparator;
             private bool hasNextFileNumber;
             private bool hasLastSequence;
+            private ulong lastSequence;
 
             public void Apply(byte[] bytes)
             {
@@ -850,7 +858,7 @@ namespace SpiteTrainer
                             hasNextFileNumber = true;
                             break;
                         case 4:
-                            reader.ReadVarint64();
+                            lastSequence = reader.ReadVarint64();
                             hasLastSequence = true;
                             break;
                         case 5:
@@ -908,6 +916,8 @@ namespace SpiteTrainer
                 }
                 reader.RequireEnd();
             }
+
+            public ulong LastSequence { get { return lastSequence; } }
 
             public List<ManifestFile> GetActiveTables()
             {
