@@ -36,6 +36,7 @@ namespace SpiteTrainer
                     if (end > nextSequence) nextSequence = end;
                 }
             }
+            // GetActiveLogs sorts the logs: path is now the newest one.
             AppendRecord(path, EncodeBatch(nextSequence, enabled));
         }
 
