@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace SpiteTrainer
@@ -54,8 +55,8 @@ namespace SpiteTrainer
         public Inspection CurrentState;
         public bool Busy { get; private set; }
         int generation;
-        public Func<string, Inspection> Inspector = new Func<string, Inspection>(Backend.Inspect);
-        public Action<string, bool> Writer = new Action<string, bool>(Backend.SetEnabled);
+        public Func<string, Inspection> Inspector = Backend.Inspect;
+        public Action<string, bool> Writer = Backend.SetEnabled;
         public event EventHandler InspectionCompleted;
         bool writing, closeAfterWrite;
         public static readonly Color BackgroundColor = Color.FromArgb(14, 20, 26);
@@ -292,8 +293,7 @@ namespace SpiteTrainer
             Inspection s;
             try
             {
-                s = await System.Threading.Tasks.Task.Run(
-                        new Func<Inspection>(delegate { return Inspector(directory); }));
+                s = await Task.Run(() => Inspector(directory));
             }
             catch (Exception ex) { s = Inspection.Error(ex.Message); }
             if (IsDisposed || g != generation) return;// closed, or superseded
@@ -311,8 +311,7 @@ namespace SpiteTrainer
             writing = true;
             try
             {
-                await System.Threading.Tasks.Task.Run(
-                    new Action(() => Writer(directory, enabled)));
+                await Task.Run(() => Writer(directory, enabled));
             }
             catch (Exception ex) { error = ex.Message; }
             writing = false;
@@ -320,8 +319,7 @@ namespace SpiteTrainer
             Inspection s;
             try
             {
-                s = await System.Threading.Tasks.Task.Run(
-                        new Func<Inspection>(delegate { return Inspector(directory); }));
+                s = await Task.Run(() => Inspector(directory));
             }
             catch (Exception ex) { s = Inspection.Error(ex.Message); }
             if (IsDisposed || g != generation) return;// closed, or superseded
