@@ -519,14 +519,14 @@ namespace SpiteTrainer
                 if (mode == 0)
                 {
                     int literalLength;
-                    int base60 = tag >> 2;
-                    if (base60 < 60)
+                    int lengthCode = tag >> 2;
+                    if (lengthCode < 60)
                     {
-                        literalLength = base60 + 1;
+                        literalLength = lengthCode + 1;
                     }
                     else
                     {
-                        int extra = base60 - 59;
+                        int extra = lengthCode - 59;
                         if (extra > 4)
                             throw new InvalidDataException("Snappy literal length is invalid.");
                         uint value = reader.ReadLittleEndian(extra);
@@ -942,7 +942,7 @@ namespace SpiteTrainer
             {
                 var active = new List<ulong>();
                 if (!logNumber.HasValue && !previousLogNumber.HasValue) return active;
-                bool active00Manifest = logNumber.HasValue && logNumber.Value == 0UL &&
+                bool allLogsActive = logNumber.HasValue && logNumber.Value == 0UL &&
                     (!previousLogNumber.HasValue || previousLogNumber.Value == 0UL);
                 ulong current = logNumber.HasValue ? logNumber.Value : 0UL;
                 ulong previous = previousLogNumber.HasValue ? previousLogNumber.Value : 0UL;
@@ -958,16 +958,16 @@ namespace SpiteTrainer
                         CultureInfo.InvariantCulture, out number)) continue;
                     string canonical = number.ToString("D6", CultureInfo.InvariantCulture) + ".log";
                     if (!string.Equals(name, canonical, StringComparison.Ordinal)) continue;
-                    if (active00Manifest ||
+                    if (allLogsActive ||
                         (current != 0UL && number >= current) ||
                         (previous != 0UL && number == previous))
                     {
                         candidates.Add(number);
                     }
                 }
-                if (!active00Manifest && current != 0UL && !candidates.Contains(current))
+                if (!allLogsActive && current != 0UL && !candidates.Contains(current))
                     throw new InvalidDataException("Current WAL is missing.");
-                if (!active00Manifest && previous != 0UL && !candidates.Contains(previous))
+                if (!allLogsActive && previous != 0UL && !candidates.Contains(previous))
                     throw new InvalidDataException("Previous WAL is missing.");
                 foreach (ulong number in candidates) active.Add(number);
                 active.Sort();
